@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace IxroRia {
-    internal static class DefaultBrowser {
+    internal static partial class DefaultBrowser {
         internal static bool IsEdge(string name) {
             string value = (name ?? "").Replace(" ", "").ToLowerInvariant();
             // Any name containing "edge" after removing spaces and lowercasing counts as Edge, so
@@ -36,34 +36,6 @@ namespace IxroRia {
             // Unknown ProgIds, missing keys and registry errors all yield an empty name, which Run
             // treats as a browser other than Edge.
             return "";
-        }
-
-        internal static void Reset() {
-            SiteSession.ResetRequested = true;
-        }
-
-        internal static void Open(string address) {
-            ProcessStartInfo info = new ProcessStartInfo(address);
-            info.UseShellExecute = true;
-            Process.Start(info);
-        }
-
-        /// <summary>
-        /// Commands prefixed "web:" bypass browser detection entirely; everything else goes through
-        /// the extension unless the default browser is Edge.
-        /// </summary>
-        internal static async Task<string> Run(string command, CancellationToken cancel) {
-            string action = command ?? "";
-            if (action.StartsWith("web:")) {
-                return await WebAssistant.Run(action, cancel);
-            }
-            if (!IsEdge(CurrentName())) {
-                if (await ExtensionBridge.Command(action)) {
-                    return "extension";
-                }
-                return "extensionMissing";
-            }
-            return await EdgeAssistant.Run(action, cancel);
         }
     }
 }

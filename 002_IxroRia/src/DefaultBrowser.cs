@@ -14,7 +14,7 @@ using System.Windows.Automation;
 using Microsoft.Win32;
 
 namespace IxroRia {
-    static class DefaultBrowser {
+    static partial class DefaultBrowser {
         readonly static string[] ytHosts = {"youtube.com", "www.youtube.com", "m.youtube.com"};
 
         [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]

@@ -149,7 +149,7 @@ internal static class DesktopApps {
                 if(Usable(name) && !string.IsNullOrEmpty(appId) && !Regex.IsMatch(appId,@"[\\/:""\r\n]"))
                     Register(name,@"shell:AppsFolder\"+appId);
             }
-        } catch(COMException){} catch(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException){}
+        } catch(COMException){} catch(NotImplementedException){} catch(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException){}
         string[] chrome={"Google Chrome","Chrome"};
         Alias(chrome,"хром","гугл хром","гул хром");
         string[] edge={"Microsoft Edge"};

@@ -75,6 +75,14 @@ namespace IxroRia {
             }
         }
 
+        internal static void SearchFiles(string text) {
+            // The search text and profile path are escaped so spaces or ampersands cannot
+            // break the search-ms query fields.
+            string query = "search-ms:displayname=LORVITOR&query=" + Uri.EscapeDataString(text) +
+                "&crumb=location:" + Uri.EscapeDataString(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+            Process.Start(new ProcessStartInfo(query) { UseShellExecute = true });
+        }
+
         internal static async Task<string> Execute(string text) {
             // Null, blank or overlong input (over 300 characters) is not handled here and returns
             // null.
@@ -90,11 +98,7 @@ namespace IxroRia {
             string clean = Clean(text);
             Match file = Regex.Match(clean, @"^(?:найди|поищи|отыщи)\s+(?:файл|документ)\s+(.+)$", RegexOptions.IgnoreCase);
             if (file.Success) {
-                // The search text and profile path are escaped so spaces or ampersands cannot
-                // break the search-ms query fields.
-                string query = "search-ms:displayname=LORVITOR&query=" + Uri.EscapeDataString(file.Groups[1].Value) +
-                    "&crumb=location:" + Uri.EscapeDataString(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
-                Process.Start(new ProcessStartInfo(query) { UseShellExecute = true });
+                SearchFiles(file.Groups[1].Value);
                 return "Открываю результаты в Проводнике.";
             }
             Match open = Regex.Match(clean, @"^(?:открой|запусти|включи)\s+(?:(?:приложение|программу)\s+)?(.+)$", RegexOptions.IgnoreCase);
