@@ -30,7 +30,7 @@ class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
     def log_message(self, *args):
-        pass
+        sys.stderr.write('%s %s\n' % (self.client_address[1], args[0] % args[1:])); sys.stderr.flush()
 
     def send(self, status, body=None, headers=(), raw=None, kind="application/json"):
         data = raw if raw is not None else json.dumps(body if body is not None else {}, ensure_ascii=False).encode()
@@ -230,5 +230,6 @@ if __name__ == "__main__":
     server = ThreadingHTTPServer(("127.0.0.1", int(os.environ.get("LORVITOR_PORT", "443"))), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(folder, "server.crt"), os.path.join(folder, "server.key"))
-    server.socket = context.wrap_socket(server.socket, server_side=True)
+    # The handshake runs in each request's own thread, so a slow client can't hold up the others.
+    server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
     server.serve_forever()
