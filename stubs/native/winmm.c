@@ -36,7 +36,8 @@ static void *set_method;
 
 /* Attaches this thread to Mono and finds System.Threading.NativeEventCalls.SetEvent_internal. The
  * thread then stays in a GC-safe region, left only to set an event: blocked on standard input in
- * managed state, it would hold up every garbage collection. */
+ * managed state, it would hold up every garbage collection. It runs in the background, as the
+ * listener's own thread does. */
 static int join_mono(void **cookie, void **stackdata) {
     void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
     void *(*klass)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
@@ -49,6 +50,10 @@ static int join_mono(void **cookie, void **stackdata) {
     if (!root || !attach || !invoke || !enter_safe || !exit_safe || !corlib || !klass || !find) { fprintf(stderr, "winmm: not running in Mono\n"); return 0; }
     attach(root());
     set_method = find(klass(corlib(), "System.Threading", "NativeEventCalls"), "SetEvent_internal", 1);
+    void *thread = klass(corlib(), "System.Threading", "Thread");
+    unsigned char background = 1;
+    void *args[1] = { &background };
+    invoke(find(thread, "set_IsBackground", 1), invoke(find(thread, "get_CurrentThread", 0), NULL, NULL, NULL), args, NULL);
     *cookie = enter_safe(stackdata);
     return 1;
 }
