@@ -22,8 +22,9 @@ def answer(question):
     """The language-model stand-in: several sentences computed from the question."""
     words = re.findall(r"\w+", question)
     longest = max(words, key=len) if words else "—"
-    return (f"Вы спросили: «{question.strip()}». В вопросе {len(words)} слов, самое длинное из них — «{longest}». "
-            f"Наоборот он читается так: «{question.strip()[::-1]}». Это ответ стенда без языковой модели.")
+    letters = sum(ch.isalpha() for ch in question)
+    return (f"Вы спросили: «{question.strip()}». В вопросе {len(words)} слов и {letters} букв, "
+            f"самое длинное слово — «{longest}». Это ответ стенда без языковой модели.")
 
 
 class Handler(BaseHTTPRequestHandler):
