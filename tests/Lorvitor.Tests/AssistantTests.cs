@@ -21,8 +21,8 @@ public class AssistantTests {
         Stand.Ui(() => { Stand.Part<TextBox>(form).Text = code; Stand.Part<Button>(form).PerformClick(); });
     }
 
-    internal static void SignIn() {
-        if (File.Exists(sessionFile)) return;
+    internal static void SignIn(bool again = false) {
+        if (File.Exists(sessionFile) && !again) return;
         Stand.Ui(() => DesktopAssistant.Connect());
         Form form = Stand.Window(SignInTitle);
         Type(form, "0000000000000000");
@@ -34,7 +34,8 @@ public class AssistantTests {
 
     [Fact]
     public void SignInSavesTheSessionAndTalkIsAnsweredAloud() {
-        SignIn();
+        File.Delete(sessionFile);
+        SignIn(true);
         string speaker = Environment.GetEnvironmentVariable("LORVITOR_SPEAKER");
         File.Delete(speaker);
         Stand.Ui(() => DesktopAssistant.Dispatch("talk:Сколько лап у кошки?"));
