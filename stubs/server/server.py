@@ -117,7 +117,6 @@ class Handler(BaseHTTPRequestHandler):
         state = jobs.get((cid, job))
         if state is not None:
             state["done"] = True
-            state["interrupted"] = True
         self.send(200, {})
 
     def speech(self, data):
