@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 public class WorkTests {
@@ -35,15 +37,15 @@ public class WorkTests {
         string folder = Folder(), project = Path.Combine(folder, "project");
         Directory.CreateDirectory(project);
         Shell("git init -q && echo one > file.txt && git add file.txt && git -c user.name=t -c user.email=t@t commit -qm one && echo two > file.txt", project);
-        Directory.CreateDirectory(Path.Combine(folder, ".config/systemd/user"));
-        File.WriteAllText(Path.Combine(folder, ".config/systemd/user/lorvitor-test.service"), "[Service]\nExecStart=/bin/true\n");
+        // A unit of the SSH server stand-in that tests/run started (stubs/ssh/start).
+        File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("LORVITOR_SSH"), "units/user/lorvitor-test.service"), "[Service]\nExecStart=/bin/true\n");
         string started = Environment.GetEnvironmentVariable("LORVITOR_STARTED");
         long before = File.Exists(started) ? File.ReadAllText(started).Length : 0;
         // host, calculator, YouTube (the shell can't open a URL on Mono), git status and diff,
-        // SSH status, service status, restart refused, restart, enable.
+        // then through ssh and the SSH config's alias: SSH status, service status, restart refused,
+        // restart, enable.
         string output;
-        // The SSH stand-in's services live under HOME, so the menu gets a HOME of its own.
-        using (var run = new Run(Exe, "", "1\n" + project + "\nlocalhost\n\n\nlorvitor-test.service\n1\n2\n3\n4\n5\n6\n7\n8\nнет\n8\nДА\n9\nДА\n\n", folder, new Dictionary<string, string> { { "HOME", folder } })) output = run.Exit();
+        using (var run = new Run(Exe, "", "1\n" + project + "\nlorvitor-ssh\n\n\nlorvitor-test.service\n1\n2\n3\n4\n5\n6\n7\n8\nнет\n8\nДА\n9\nДА\n\n", folder)) output = run.Exit();
         Assert.Contains("9 · Включить автозапуск службы", output);
         Assert.Contains(Environment.MachineName, output);
         Assert.Contains("Калькулятор открыт.", output);
@@ -56,6 +58,20 @@ public class WorkTests {
         Assert.Contains("Действие отклонено на ПК.", output);
         Assert.Contains("Введите ДА: active", output);
         Assert.Contains("enabled\n", output);
+    }
+
+    [Fact]
+    public void SshErrorIsPrintedAndTheMenuGoesOn() {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using (var run = Work("", "1\n\n" + Environment.UserName + "@127.0.0.1\n" + port + "\n\n\n4\n1\n\n")) {
+            string output = run.Exit();
+            int refused = output.IndexOf("ssh: connect to host 127.0.0.1 port " + port + ": Connection refused");
+            Assert.True(refused > 0, output);
+            Assert.True(output.IndexOf(Environment.MachineName, refused) > refused);
+        }
     }
 
     [Fact]
