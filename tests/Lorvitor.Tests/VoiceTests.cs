@@ -2,23 +2,33 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using IxroRia;
 using Microsoft.Win32;
+using Windows.Media.Control;
 using Xunit;
 
 /// <summary>Programs the user added in the picker: two whose names sound alike, saved before the
-/// assistant first reads the installed programs.</summary>
-public sealed class UserPrograms {
+/// assistant first reads the installed programs, and removed when the tests end.</summary>
+public sealed class UserPrograms : IDisposable {
+    const string Key = @"Software\LORVITOR\Applications";
+    static readonly string[] names = { "Хром бета", "Хром дев" };
+    readonly string folder = Path.Combine(Path.GetTempPath(), "lorvitor-programs");
     public UserPrograms() {
-        string folder = Path.Combine(Path.GetTempPath(), "lorvitor-programs");
         Directory.CreateDirectory(folder);
-        using (RegistryKey saved = Registry.CurrentUser.CreateSubKey(@"Software\LORVITOR\Applications"))
-            foreach (string name in new[] { "Хром бета", "Хром дев" }) {
+        using (RegistryKey saved = Registry.CurrentUser.CreateSubKey(Key))
+            foreach (string name in names) {
                 string path = Path.Combine(folder, name.Replace(' ', '-') + ".exe");
                 File.WriteAllText(path, "");
                 saved.SetValue(name, path);
             }
+    }
+    public void Dispose() {
+        using (RegistryKey saved = Registry.CurrentUser.OpenSubKey(Key, true))
+            foreach (string name in names) saved.DeleteValue(name, false);
+        Directory.Delete(folder, true);
     }
 }
 [CollectionDefinition("assistant")] public class AssistantCollection : ICollectionFixture<UserPrograms> { }
@@ -71,6 +81,45 @@ public class VoiceTests {
             Assert.Equal("yt:pause", Hear(decoder, "поставь на паузу"));
             DesktopAssistant.Stop();
         }
+    }
+
+    [Fact]
+    public void ScreenshotAndLockRunAfterTheConfirmClip() {
+        string started = Environment.GetEnvironmentVariable("LORVITOR_STARTED");
+        int before = File.Exists(started) ? File.ReadAllText(started).Length : 0;
+        Func<string, string> ran = line => File.Exists(started) && File.ReadAllText(started).Substring(before).Contains(line + "\n") ? "" : null;
+        using (var decoder = Decoder()) {
+            string snip = Hear(decoder, "нокс сделай скриншот");
+            Stand.Ui(() => DesktopAssistant.Dispatch(snip));
+            Stand.Until(() => ran("ms-screenclip: "));
+            // The decoder doesn't listen while the confirm clip plays.
+            Stand.Until(() => DesktopAssistant.Talking ? null : "");
+            string lockIt = Hear(decoder, "нокс заблокируй компьютер");
+            Stand.Ui(() => DesktopAssistant.Dispatch(lockIt));
+            Stand.Until(() => ran("LockWorkStation"));
+        }
+    }
+
+    [Fact]
+    public async Task MediaCommandsControlTheDefaultBrowsersSession() {
+        var session = (await GlobalSystemMediaTransportControlsSessionManager.RequestAsync()).GetCurrentSession();
+        Func<string, Task<string>> run = cmd => DefaultBrowser.Run(cmd, CancellationToken.None);
+        Func<double> position = () => session.GetTimelineProperties().Position.TotalSeconds;
+        Assert.Equal("paused", await run("yt:pause"));
+        Assert.Equal(GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused, session.GetPlaybackInfo().PlaybackStatus);
+        double stopped = position();
+        Assert.Equal("paused", await run("yt:pause"));
+        Assert.Equal(stopped, position());
+        Assert.Equal("play", await run("yt:play"));
+        Assert.Equal(GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing, session.GetPlaybackInfo().PlaybackStatus);
+        Assert.Equal("done", await run("media:at:60"));
+        Assert.InRange(position(), 60, 62.5);
+        Assert.Equal("done", await run("media:seek:3000"));
+        Assert.Equal(session.GetTimelineProperties().MaxSeekTime.TotalSeconds, position());
+        Assert.Equal("done", await run("media:seek:-30"));
+        Assert.InRange(position(), 210, 212.5);
+        Assert.Equal("unavailable", await run("media:seek:90000"));
+        Assert.InRange(position(), 210, 212.5);
     }
 
     [Fact]
