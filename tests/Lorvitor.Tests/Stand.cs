@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -59,12 +58,11 @@ static class Stand {
 sealed class Run : IDisposable {
     readonly Process process;
     readonly StringBuilder output = new StringBuilder();
-    internal Run(string exe, string args, string typed, string folder = null, IDictionary<string, string> env = null) {
+    internal Run(string exe, string args, string typed, string folder = null) {
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
             WorkingDirectory = folder ?? AppDomain.CurrentDomain.BaseDirectory, StandardOutputEncoding = new UTF8Encoding(false)
         };
-        if (env != null) foreach (var pair in env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         process = Process.Start(psi);
         process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();

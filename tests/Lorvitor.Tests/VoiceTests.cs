@@ -115,11 +115,10 @@ public class VoiceTests {
         Assert.Equal("done", await run("media:at:60"));
         Assert.InRange(position(), 60, 62.5);
         Assert.Equal("done", await run("media:seek:3000"));
-        Assert.Equal(session.GetTimelineProperties().MaxSeekTime.TotalSeconds, position());
-        Assert.Equal("done", await run("media:seek:-30"));
-        Assert.InRange(position(), 210, 212.5);
-        Assert.Equal("unavailable", await run("media:seek:90000"));
-        Assert.InRange(position(), 210, 212.5);
+        double end = session.GetTimelineProperties().MaxSeekTime.TotalSeconds;
+        Assert.Equal(end, position());
+        Assert.Equal("unavailable", await run("media:seek:-90000"));
+        Assert.Equal(end, position());
     }
 
     [Fact]

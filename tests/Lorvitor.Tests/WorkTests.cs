@@ -115,13 +115,12 @@ public class WorkTests {
         AssistantTests.SignIn();
         var before = new HashSet<string>();
         foreach (dynamic d in Stand.Server("devices")) before.Add(d["token"]);
-        // The session is the assistant's, under this user's own DPAPI keys, so HOME stays.
-        using (var run = new Run(Exe, "--server", "д\n\n\n", Folder())) {
+        using (var run = Work("--server", "д\n\n\n")) {
             run.WaitFor("Подключить сервер к чатам пользователя «Пользователь LORVITOR»?");
             PhoneControl(run, d => !before.Contains(d["token"]) && d["account"] == "Пользователь LORVITOR");
         }
         // Any other answer asks for a one-time code instead.
-        using (var run = new Run(Exe, "--server", "нет\n12345\n", Folder()))
+        using (var run = Work("--server", "нет\n12345\n"))
             Assert.Contains("Одноразовый код: Нужен код из 16 символов.", run.Exit());
     }
 }
