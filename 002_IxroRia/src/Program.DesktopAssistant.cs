@@ -136,7 +136,7 @@ namespace IxroRia {
             Stop();
             Cookie c = cookies.GetCookies(site)["lorvitor_session"];
             try { if (c != null) await Api("logout", new { }, CancellationToken.None); }
-            catch (HttpRequestException) { } catch (UnauthorizedAccessException) { }
+            catch (HttpRequestException) { } catch (UnauthorizedAccessException) { } catch (OperationCanceledException) { }
             // The local cookie is expired even if the server logout failed, so this PC always ends
             // signed out.
             if (c != null) c.Expired = true;

@@ -2,8 +2,9 @@
 """Stand-in for the assistant.example server (HTTPS on 127.0.0.1:443): the assistant's sign-in,
 voice chat and speech, and LORVITOR WORK's device pairing and jobs. The language model is a plain
 stand-in that answers from the question itself. Under /stub/ it also serves the bot's /login and
-the phone's side: pairing codes, queued actions, their results, revoking a device."""
-import json, os, re, secrets, ssl, subprocess, sys, tempfile, threading
+the phone's side: pairing codes, queued actions, their results, revoking a device, and a server
+that doesn't answer: /stub/stall holds the next request to a path for 50 s."""
+import json, os, re, secrets, ssl, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit
 
@@ -12,6 +13,7 @@ lock = threading.Lock()
 login_codes, pair_codes = set(), {}       # one-time codes; a pairing code maps to its account
 sessions, chats, jobs = {}, {}, {}        # session -> account; chat id -> account; chat job -> state
 devices, work = {}, {}                    # device token -> device; work job id -> job
+stalled = set()                           # paths whose next request gets no answer for 50 s
 
 
 def hexcode():
@@ -67,6 +69,11 @@ class Handler(BaseHTTPRequestHandler):
             data = self.body() if method == "POST" else {}
         except ValueError:
             return self.send(400, {"error": "bad json"})
+        with lock:
+            stall = path in stalled
+            stalled.discard(path)
+        if stall:
+            time.sleep(50)
         with lock:
             for pattern, verb, handler in ROUTES:
                 match = re.fullmatch(pattern, path)
@@ -198,6 +205,10 @@ class Handler(BaseHTTPRequestHandler):
         devices[token]["revoked"] = True
         self.send(200, {})
 
+    def stub_stall(self, data):
+        stalled.add(str(data.get("path", "")))
+        self.send(200, {})
+
     def stub_chats(self, data):
         self.send(200, [{"chat": c, "job": j, "question": s["question"], "polls": s["polls"], "done": s["done"]}
                         for (c, j), s in jobs.items()])
@@ -223,6 +234,7 @@ ROUTES = [
     (r"/stub/devices/(\w+)/revoke", "POST", Handler.stub_revoke),
     (r"/stub/jobs/(\w+)", "GET", Handler.stub_job),
     (r"/stub/chats", "GET", Handler.stub_chats),
+    (r"/stub/stall", "POST", Handler.stub_stall),
 ]
 
 if __name__ == "__main__":

@@ -47,6 +47,8 @@ public class AssistantTests {
     [Fact]
     public void TalkWithoutSessionAsksSignInFirstThenTheQuestion() {
         SignIn();
+        // The server doesn't answer the logout within the client's 45 s: this PC signs out anyway.
+        Stand.Server("stall", new { path = "/api/logout" });
         Stand.Ui(() => DesktopAssistant.Logout());
         Notice(n => n == "Голосовой аккаунт отключён на этом ПК.");
         Assert.False(File.Exists(sessionFile));
