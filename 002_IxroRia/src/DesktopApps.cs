@@ -135,7 +135,8 @@ internal static class DesktopApps {
                 string path=Convert.ToString(saved.GetValue(name));
                 // Programs the user added in the picker are reloaded here, with the name also
                 // given as an alias so it becomes a speech name even when it is not Cyrillic.
-                if(Executable(path)) Register(name,path,name);
+                // Like the picker, the saved target overwrites any earlier one of that name.
+                if(Executable(path)){ targets[Normalize(name)]=path; Register(name,path,name); }
             }
         }
         try {

@@ -10,11 +10,12 @@ using Microsoft.Win32;
 using Windows.Media.Control;
 using Xunit;
 
-/// <summary>Programs the user added in the picker: two whose names sound alike, saved before the
-/// assistant first reads the installed programs, and removed when the tests end.</summary>
+/// <summary>Programs the user added in the picker: two whose names sound alike and one under a
+/// built-in's name, saved before the assistant first reads the installed programs, and removed
+/// when the tests end.</summary>
 public sealed class UserPrograms : IDisposable {
     const string Key = @"Software\LORVITOR\Applications";
-    static readonly string[] names = { "Хром бета", "Хром дев" };
+    static readonly string[] names = { "Хром бета", "Хром дев", "Диспетчер задач" };
     readonly string folder = Path.Combine(Path.GetTempPath(), "lorvitor-programs");
     public UserPrograms() {
         Directory.CreateDirectory(folder);
@@ -188,6 +189,7 @@ public class VoiceTests {
         Assert.Equal("calc.exe", DesktopApps.Resolve("kalkulyator"));
         Assert.Equal("mspaint.exe", DesktopApps.Resolve("паинт"));
         Assert.EndsWith("Хром-бета.exe", DesktopApps.Resolve("хром бета"));
+        Assert.EndsWith("Диспетчер-задач.exe", DesktopApps.Resolve("диспетчер задач"));
         Assert.Null(DesktopApps.Resolve("хром"));
         Assert.Null(DesktopApps.Resolve("фотошоп"));
     }
