@@ -331,9 +331,9 @@ namespace IxroRia {
             var target = cmd == "yt:next" ? selected + 1 : cmd == "yt:prev" ? selected - 1 : -1;
             if(cmd == "yt:best") target = Enumerable.Range(0, choices.Count)
                 .OrderByDescending(i => Rank(choices[i], query, i)).First();
-            // Indices from the command are 1-based; a non-numeric index leaves target at 0 after
-            // TryParse fails and decrement gives -1, which is rejected below.
-            if(cmd.StartsWith("yt:index:") && int.TryParse(cmd.Substring(9), out target)) target--;
+            // Indices from the command are 1-based; a non-numeric index gives -1, which is rejected
+            // below.
+            if(cmd.StartsWith("yt:index:")) target = int.TryParse(cmd.Substring(9), out target) ? target - 1 : -1;
             // next past the end, prev before the first, or an unknown command all leave the target
             // outside the list.
             if(target < 0 || target >= choices.Count) return "chooseagain";
