@@ -34,8 +34,9 @@ namespace IxroRia
             string mapped;
             // A spoken brand name maps straight to its site before any other parsing.
             if (brands.TryGetValue(x, out mapped)) return "https://" + mapped + "/";
-            // Any explicit scheme other than http or https is refused.
-            if (Regex.IsMatch(x, @"^[a-z][a-z0-9+.-]*:", RegexOptions.IgnoreCase) && !Regex.IsMatch(x, @"^https?://", RegexOptions.IgnoreCase)) return null;
+            // Any explicit scheme other than http or https is refused; a host followed by a port
+            // number is not taken for a scheme.
+            if (Regex.IsMatch(x, @"^[a-z][a-z0-9+.-]*:(?!\d+(?:[/?#]|$))", RegexOptions.IgnoreCase) && !Regex.IsMatch(x, @"^https?://", RegexOptions.IgnoreCase)) return null;
             bool spoken = Regex.IsMatch(x, @"\s(?:точка|дот|dot)\s", RegexOptions.IgnoreCase);
             if (spoken)
             {
@@ -100,8 +101,9 @@ namespace IxroRia
             int n;
             if (int.TryParse(s, out n)) return n;
             string[] small = { "ноль", "один", "два", "три", "четыре", "пять", "шесть", "семь", "восемь", "девять", "десять", "одиннадцать", "двенадцать", "тринадцать", "четырнадцать", "пятнадцать", "шестнадцать", "семнадцать", "восемнадцать", "девятнадцать" };
-            // Maps feminine forms so "одна минута" and "две секунды" parse.
-            s = s.Replace("одну", "один").Replace("одна", "один").Replace("две", "два");
+            // Maps feminine forms so "одна минута" and "две секунды" parse; whole words only, so
+            // "двенадцать" stays as it is.
+            s = Regex.Replace(Regex.Replace(s, @"\bодн[уа]\b", "один"), @"\bдве\b", "два");
             string[] parts = s.Split(new char[] { ' ' });
             int tens = parts[0] == "двадцать" ? 20 : parts[0] == "тридцать" ? 30 : parts[0] == "сорок" ? 40 : parts[0] == "пятьдесят" ? 50 : 0;
             if (tens == 0) return Array.IndexOf(small, s);

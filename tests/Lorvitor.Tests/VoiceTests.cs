@@ -139,6 +139,7 @@ public class VoiceTests {
     public void MediaPhrasesParse() {
         Assert.Equal("media:seek:30", MediaCommands.Parse("перемотай вперёд на тридцать секунд", true, true));
         Assert.Equal("media:seek:-60", MediaCommands.Parse("отмотай назад на минуту", true, true));
+        Assert.Equal("media:seek:12", MediaCommands.Parse("перемотай вперёд на двенадцать секунд", true, true));
         Assert.Equal("media:seek:-10", MediaCommands.Parse("перемотай назад", true, true));
         Assert.Equal("media:at:90", MediaCommands.Parse("перейди на 1:30", true, true));
         Assert.Equal("media:at:150", MediaCommands.Parse("перейди на две минуты тридцать секунд", true, true));
