@@ -251,7 +251,7 @@ internal static class DesktopApps {
             picker=null;
         };
         picker=form;
-        if(modal) form.ShowDialog();
+        if(modal) using(form) form.ShowDialog();
         else { form.Show(); form.Activate(); input.Focus(); }
     }
 }
