@@ -136,7 +136,7 @@ namespace IxroRia
             Activate();
         }
 
-        static bool Host(Uri u) { return u != null && u.Scheme == "https" && (u.Host == "www.youtube.com" || u.Host == "youtube.com" || u.Host == "m.youtube.com"); }
+        static bool IsYoutube(Uri u) { return u != null && u.Scheme == "https" && (u.Host == "www.youtube.com" || u.Host == "youtube.com" || u.Host == "m.youtube.com"); }
         internal static double Rank(Video video, string term, int pos) { return DefaultBrowser.Rank(video, term, pos); }
         private string SearchUrl() { return "https://www.youtube.com/results?search_query=" + Uri.EscapeDataString(query) + "&hl=ru"; }
 
@@ -157,7 +157,7 @@ namespace IxroRia
                 // Results are read only once the address shows this exact term on a YouTube
                 // results page, so a list still showing an earlier page is never taken as the
                 // answer.
-                if (Host(u) && u.AbsolutePath == "/results" && HttpUtility.ParseQueryString(u.Query)["search_query"] == term) {
+                if (IsYoutube(u) && u.AbsolutePath == "/results" && HttpUtility.ParseQueryString(u.Query)["search_query"] == term) {
                     string raw = await web.ExecuteScriptAsync(
                         "location.href===" + json.Serialize(u.AbsoluteUri) + "?(" + readVideos + "):[]");
                     cancel.ThrowIfCancellationRequested();
@@ -183,7 +183,7 @@ namespace IxroRia
             for (int attempt = 0; attempt < 48; attempt++) {
                 await Task.Delay(250, cancel);
                 if (web.Source != null && web.Source.Host == "consent.youtube.com") return "blocked";
-                if (!Host(web.Source) || web.Source.AbsolutePath != "/watch" || HttpUtility.ParseQueryString(web.Source.Query)["v"] != id) continue;
+                if (!IsYoutube(web.Source) || web.Source.AbsolutePath != "/watch" || HttpUtility.ParseQueryString(web.Source.Query)["v"] != id) continue;
                 string raw = await web.ExecuteScriptAsync(
                     "(()=>{const u=new URL(location.href);if(u.searchParams.get('v')!==" + json.Serialize(id) + ")return '';if(document.querySelector('ytd-enforcement-message-view-model, ytd-player-error-message-renderer, #error-screen.ytp-error'))return 'blocked';return document.querySelector('#movie_player video')?'video':''})()");
                 string result = raw;
@@ -232,7 +232,7 @@ namespace IxroRia
                 return await Select(target, cancel);
             }
             // Player commands only apply on an https YouTube watch page.
-            if (!Host(web.Source) || web.Source.AbsolutePath != "/watch") return "unavailable";
+            if (!IsYoutube(web.Source) || web.Source.AbsolutePath != "/watch") return "unavailable";
             // Volume moves in steps of 0.15, clamped to the range 0 to 1, so 0.9 louder becomes 1.
             string action = cmd == "yt:pause" ? "v.pause()" : cmd == "yt:play" ? "v.play().catch(()=>{})" : cmd == "yt:louder" ? "v.volume=Math.min(1,v.volume+.15)" : cmd == "yt:quieter" ? "v.volume=Math.max(0,v.volume-.15)" : null;
             if (action == null) return "unavailable";

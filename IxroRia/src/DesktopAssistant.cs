@@ -30,7 +30,7 @@ namespace IxroRia {
         static long conversation, follow, quiet;
         static volatile bool speaking, hasBrowser, isYoutube;
         internal static volatile bool QueryExpected;
-        internal static Action<string> Notice = Reply => { };
+        internal static Action<string> Notice = text => { };
         static readonly SemaphoreSlim audio = new SemaphoreSlim(1);
         static DesktopAssistant() { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
         static long Now { get { return DateTime.UtcNow.Ticks; } }
@@ -161,7 +161,7 @@ namespace IxroRia {
             var result = sendReceipt;
             job = (string)result["job"];
             string path = "chats/" + chat + "/live/" + job + "?snapshot=true";
-            string detected = "";
+            string answer = "";
             int sent = 0;
             bool done = false;
             // At most 180 polls: five at 180 ms, then 450 ms each, roughly 79 seconds of waiting
@@ -169,11 +169,11 @@ namespace IxroRia {
             for (int cycle = 0; cycle < 180; cycle++) {
                 var live = await Api(path, null, cancel);
                 if (!string.IsNullOrEmpty(Convert.ToString(live["error"]))) throw new IOException();
-                detected = (string)live["text"];
+                answer = (string)live["text"];
                 done = (bool)live["done"];
                 // sent counts characters already spoken; Math.Min keeps Substring in range if the
                 // snapshot text comes back shorter than before.
-                string pending = detected.Substring(Math.Min(sent, detected.Length));
+                string pending = answer.Substring(Math.Min(sent, answer.Length));
                 // The lazy ".{6,}?" takes the shortest run of at least six characters ending in .
                 // ! ? or … that is followed by whitespace, so a sentence is spoken only once the
                 // next one has begun; a final sentence with no trailing space waits until done.
@@ -194,11 +194,11 @@ namespace IxroRia {
                 if (done) break;
                 await Task.Delay(cycle < 5 ? 180 : 450, cancel);
             }
-            if (!done || string.IsNullOrWhiteSpace(detected)) throw new IOException("Ответ не получен.");
-            Notice(detected);
+            if (!done || string.IsNullOrWhiteSpace(answer)) throw new IOException("Ответ не получен.");
+            Notice(answer);
             } catch (OperationCanceledException) { if (job != null) Interrupt(chat, job); throw; }
         }
-        static async void Interrupt(string room, string job) { try { await Api("chats/" + room + "/live/" + job + "/interrupt", new { }, CancellationToken.None); } catch (Exception) { } }
+        static async void Interrupt(string chat, string job) { try { await Api("chats/" + chat + "/live/" + job + "/interrupt", new { }, CancellationToken.None); } catch (Exception) { } }
         static async void SayFailure(CancellationToken cancel) { try { await Say("unavailable", cancel); } catch (Exception) { } }
         internal static async void Dispatch(string cmd) {
             // Each command cancels the one before it; only the latest source is tracked in active.

@@ -172,9 +172,9 @@ namespace IxroRia {
             nameUntil = DateTime.MinValue;
             if (text == "отмена" || text == "назад") return null;
             if (text == "начни разговор" && (armed || address)) return "voice";
-            var command = Regex.Match(text, @"^(?:открой|открыть|запусти|запустить|включи)(?:\s+|$)");
-            // With no verb, command.Length is 0 and arguments is the whole text.
-            var arguments = text.Substring(command.Length);
+            var verb = Regex.Match(text, @"^(?:открой|открыть|запусти|запустить|включи)(?:\s+|$)");
+            // With no verb, verb.Length is 0 and arguments is the whole text.
+            var arguments = text.Substring(verb.Length);
             var website = (pending && askingSite) || Regex.IsMatch(arguments, @"^сайт(?:\s|$)") || Sites.LooksLikeAddress(arguments);
             askingSite = false;
             var target = Regex.Replace(arguments, @"^(?:приложение|программу|сайт)(?:\s+|$)", "").Trim();
@@ -219,7 +219,7 @@ namespace IxroRia {
 
             var phrase = Regex.Match(fullText, @"(?:^|\s)(?:открой|открою|открыть|запустить|запусти|включи)(?:\s+|$)");
             // With no opening verb and no pending name, the speech is passed on as free talk.
-            if (!phrase.Success && !pending && afterName.Length > 0 && (!command.Success || DesktopAssistant.Conversation)) return "talk:" + afterName;
+            if (!phrase.Success && !pending && afterName.Length > 0 && (!verb.Success || DesktopAssistant.Conversation)) return "talk:" + afterName;
             var rawTarget = phrase.Success ? fullText.Substring(phrase.Index + phrase.Length) : pending ? fullText : "";
             website = website || Regex.IsMatch(rawTarget, @"^сайт(?:\s|$)") || Sites.LooksLikeAddress(rawTarget);
             var cleanTarget = Regex.Replace(rawTarget, @"^(?:приложение|программу|сайте?)(?:\s+|$)", "").Trim();

@@ -32,12 +32,12 @@ internal static class LorvitorWork {
     }
     private static string Ask(string label) { Console.Write(label + " "); return (Console.ReadLine() ?? "").Trim(); }
     private static string PairOwnAccount() {
-        string enrollment = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LORVITOR", "desktop-session.bin");
-        if (!File.Exists(enrollment)) return null;
+        string sessionFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LORVITOR", "desktop-session.bin");
+        if (!File.Exists(sessionFile)) return null;
         try {
             // DPAPI with CurrentUser scope, so only the same Windows user can decrypt the session
             // file.
-            string session = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(enrollment), null, DataProtectionScope.CurrentUser));
+            string session = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(sessionFile), null, DataProtectionScope.CurrentUser));
             using (var web = new WebClient()) {
                 web.Encoding = Encoding.UTF8;
                 web.Headers[HttpRequestHeader.Authorization] = "Bearer " + session;
@@ -185,9 +185,9 @@ internal static class LorvitorWork {
             Console.WriteLine("Подключено. На телефоне доступны действия для этого ПК. Закройте окно, чтобы остановить работу.");
             while (true) {
                 try {
-                    var action = Post("next", new { })["job"] as Dictionary<string, object>;
-                    if (action != null) {
-                        string name = (string)action["action"];
+                    var job = Post("next", new { })["job"] as Dictionary<string, object>;
+                    if (job != null) {
+                        string name = (string)job["action"];
                         bool ok = true;
                         Console.WriteLine(DateTime.Now.ToShortTimeString() + " · " + name);
                         string result;
@@ -197,7 +197,7 @@ internal static class LorvitorWork {
                         catch (Exception error) { ok = false; result = error.Message; }
                         // Results are capped at 6000 characters before posting. A failed action is
                         // still reported, with ok set to false.
-                        Post("results/" + (string)action["id"], new { ok = ok, output = result.Substring(0, Math.Min(6000, result.Length)) });
+                        Post("results/" + (string)job["id"], new { ok = ok, output = result.Substring(0, Math.Min(6000, result.Length)) });
                     }
                 } catch (WebException web) {
                     var response = web.Response as HttpWebResponse;
