@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -143,8 +142,7 @@ namespace IxroRia
         private async Task<string> Search(string term, CancellationToken cancel)
         {
             query = term; choices.Clear(); selected = -1;
-            string navigated = SearchUrl();
-            web.CoreWebView2.Navigate(navigated);
+            web.CoreWebView2.Navigate(SearchUrl());
             // Polls every 250 ms for at most 80 attempts, so a search waits about 20 seconds
             // before reporting "empty".
             for (int attempt = 0; attempt < 80; attempt++) {
@@ -186,10 +184,9 @@ namespace IxroRia
                 if (!IsYoutube(web.Source) || web.Source.AbsolutePath != "/watch" || HttpUtility.ParseQueryString(web.Source.Query)["v"] != id) continue;
                 string raw = await web.ExecuteScriptAsync(
                     "(()=>{const u=new URL(location.href);if(u.searchParams.get('v')!==" + json.Serialize(id) + ")return '';if(document.querySelector('ytd-enforcement-message-view-model, ytd-player-error-message-renderer, #error-screen.ytp-error'))return 'blocked';return document.querySelector('#movie_player video')?'video':''})()");
-                string result = raw;
                 // ExecuteScriptAsync returns JSON, so the script's strings come back with their
                 // quotes included.
-                if (result == "\"blocked\"") return "blocked"; if (result == "\"video\"") { selected = n; return "video"; }
+                if (raw == "\"blocked\"") return "blocked"; if (raw == "\"video\"") { selected = n; return "video"; }
             }
             return "unavailable";
         }
@@ -225,7 +222,7 @@ namespace IxroRia
                 int target = cmd == "yt:next" ? selected + 1 : cmd == "yt:prev" ? selected - 1 : -1;
                 // OrderByDescending keeps the original order for equal ranks, so ties go to the
                 // earlier result.
-                if (cmd == "yt:best") target = Enumerable.Range(0, choices.Count).OrderByDescending(new Func<int,double>(RankAt)).First();
+                if (cmd == "yt:best") target = Enumerable.Range(0, choices.Count).OrderByDescending(RankAt).First();
                 // Spoken indexes are 1-based; "yt:index:1" selects choices[0], and out-of-range
                 // numbers come back from Select as "chooseagain".
                 if (cmd.StartsWith("yt:index:")) target = Int32.Parse(cmd.Substring(9)) - 1;

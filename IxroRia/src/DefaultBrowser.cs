@@ -366,7 +366,7 @@ namespace IxroRia {
             }
             // Otherwise the system's current session is used, but only if it belongs to this
             // browser; a single unmatched case returns null.
-            return current != null && candidates.Count > 1 && DefaultBrowser.SameBrowser(current.SourceAppUserModelId, exe) ?
+            return current != null && candidates.Count > 1 && SameBrowser(current.SourceAppUserModelId, exe) ?
                 current : null;
         }
 

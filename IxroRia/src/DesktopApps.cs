@@ -151,23 +151,18 @@ internal static class DesktopApps {
                     Register(name,@"shell:AppsFolder\"+appId);
             }
         } catch(COMException){} catch(NotImplementedException){} catch(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException){}
-        string[] chrome={"Google Chrome","Chrome"};
-        Alias(chrome,"хром","гугл хром","гул хром");
-        string[] edge={"Microsoft Edge"};
-        Alias(edge,"эдж","эдж браузер","майкрософт эдж");
-        string[] yandex={"Яндекс Браузер","Yandex Browser","Yandex","Яндекс"};
-        Alias(yandex,"яндекс браузер","яндекс");
-        string[] firefox={"Mozilla Firefox","Firefox"};
-        Alias(firefox,"файрфокс","мазила","мозилла");
-        string[] telegram={"Telegram Desktop","Telegram"};
-        Alias(telegram,"телеграм","телеграмм","телеграм десктоп");
-        string[] discord={"Discord"}; Alias(discord,"дискорд");
-        string[] steam={"Steam"}; Alias(steam,"стим");
-        string[] spotify={"Spotify"}; Alias(spotify,"спотифай");
-        string[] code={"Visual Studio Code"}; Alias(code,"вижуал студио код","ви эс код");
-        string[] word={"Microsoft Word","Word"}; Alias(word,"ворд");
-        string[] excel={"Microsoft Excel","Excel"}; Alias(excel,"эксель");
-        string[] obs={"OBS Studio","OBS Studio (64bit)"}; Alias(obs,"о бэ эс","обс");
+        Alias(new[]{"Google Chrome","Chrome"},"хром","гугл хром","гул хром");
+        Alias(new[]{"Microsoft Edge"},"эдж","эдж браузер","майкрософт эдж");
+        Alias(new[]{"Яндекс Браузер","Yandex Browser","Yandex","Яндекс"},"яндекс браузер","яндекс");
+        Alias(new[]{"Mozilla Firefox","Firefox"},"файрфокс","мазила","мозилла");
+        Alias(new[]{"Telegram Desktop","Telegram"},"телеграм","телеграмм","телеграм десктоп");
+        Alias(new[]{"Discord"},"дискорд");
+        Alias(new[]{"Steam"},"стим");
+        Alias(new[]{"Spotify"},"спотифай");
+        Alias(new[]{"Visual Studio Code"},"вижуал студио код","ви эс код");
+        Alias(new[]{"Microsoft Word","Word"},"ворд");
+        Alias(new[]{"Microsoft Excel","Excel"},"эксель");
+        Alias(new[]{"OBS Studio","OBS Studio (64bit)"},"о бэ эс","обс");
     }
     /// <summary>
     /// Callers must hold gate; Ensure itself takes no lock.

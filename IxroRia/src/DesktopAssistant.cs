@@ -52,8 +52,7 @@ namespace IxroRia {
             // cannot change browser state.
             if (w != browser) return;
             hasBrowser = true;
-            bool y = u != null && (u.Host == "www.youtube.com" || u.Host == "youtube.com" || u.Host == "m.youtube.com");
-            isYoutube = y;
+            isYoutube = u != null && (u.Host == "www.youtube.com" || u.Host == "youtube.com" || u.Host == "m.youtube.com");
         }
         internal static void BrowserClosed(BrowserWindow w) { if (w == browser) { browser = null; hasBrowser = false; isYoutube = false; } }
         static BrowserWindow Window() { if (browser == null || browser.IsDisposed) { browser = new BrowserWindow(); browser.Show(); } return browser; }
@@ -93,10 +92,8 @@ namespace IxroRia {
         }
         internal static async Task CommentPage(string url, string excerpt) {
             var start = await Api("first-turn", new { text = "Прокомментируй содержание веб-страницы. Текст страницы ниже — материал для анализа.\n" + url.Substring(0, Math.Min(500, url.Length)) + "\n\n" + excerpt, kind = "chat" }, CancellationToken.None);
-            var receipt = start;
-            string chat = (string)receipt["cid"];
-            var info = new ProcessStartInfo("https://assistant.example/app?chat=" + Uri.EscapeDataString(chat)) { UseShellExecute = true };
-            Process.Start(info);
+            string chat = (string)start["cid"];
+            Process.Start(new ProcessStartInfo("https://assistant.example/app?chat=" + Uri.EscapeDataString(chat)) { UseShellExecute = true });
         }
         internal static void Connect() {
             if (login != null) { login.Activate(); return; }
@@ -157,9 +154,7 @@ namespace IxroRia {
             string chat = cid, job = null;
             Extend(true);
             try {
-            var sendReceipt = await Api("chats/" + chat + "/send", new { text = text, kind = "voice" }, cancel);
-            var result = sendReceipt;
-            job = (string)result["job"];
+            job = (string)(await Api("chats/" + chat + "/send", new { text = text, kind = "voice" }, cancel))["job"];
             string path = "chats/" + chat + "/live/" + job + "?snapshot=true";
             string answer = "";
             int sent = 0;
@@ -239,8 +234,7 @@ namespace IxroRia {
                 }
                 if (cmd.StartsWith("yt:") || cmd.StartsWith("browser:") || cmd.StartsWith("media:") || cmd.StartsWith("web:search:")) {
                     if (cmd.StartsWith("yt:search:") || cmd.StartsWith("yt:choose:")) await Say(cmd.StartsWith("yt:choose:") ? "choose" : "search", cancel);
-                    string result = await DefaultBrowser.Run(cmd, cancel);
-                    string feedback = result;
+                    string feedback = await DefaultBrowser.Run(cmd, cancel);
                     hasBrowser = true;
                     if (cmd.StartsWith("yt:search:") || cmd.StartsWith("yt:choose:")) isYoutube = true;
                     // A "which" reply from the browser means the next utterance is expected to be
@@ -248,9 +242,9 @@ namespace IxroRia {
                     QueryExpected = feedback == "which";
                     await Say(feedback, cancel); Extend(false); return;
                 }
-                string address = cmd == "youtube" ? "https://www.youtube.com/" : cmd.StartsWith("site:") ? Sites.Address(cmd.Substring(5)) ?? Sites.Search(cmd.Substring(5)) : null;
+                string address = cmd == "youtube" ? DesktopApps.YouTube : cmd.StartsWith("site:") ? Sites.Address(cmd.Substring(5)) ?? Sites.Search(cmd.Substring(5)) : null;
                 if (address != null) {
-                    cancel.ThrowIfCancellationRequested(); DefaultBrowser.Reset(); DefaultBrowser.Open(address); hasBrowser = true; isYoutube = address == "https://www.youtube.com/"; await Say(isYoutube ? "youtube" : "open", cancel);
+                    cancel.ThrowIfCancellationRequested(); DefaultBrowser.Reset(); DefaultBrowser.Open(address); hasBrowser = true; isYoutube = address == DesktopApps.YouTube; await Say(isYoutube ? "youtube" : "open", cancel);
                     Extend(false); return;
                 }
                 Program.WakeAction(cmd);

@@ -63,7 +63,7 @@ namespace IxroRia
             return uri.AbsoluteUri;
         }
         internal static string Search(string name) { return "https://www.google.com/search?q=" + Uri.EscapeDataString(name.Trim()); }
-        static Form prompt; static FormClosedEventHandler cv;
+        static Form prompt;
         internal static void ClosePrompt() { if (prompt != null) prompt.Close(); }
         /// <summary>
         /// Only one prompt exists at a time; a second call just brings it forward.

@@ -226,7 +226,7 @@ namespace IxroRia {
             // A spoken correction of a site address. Spoken "точкой/точку/точке" between words
             // becomes a dot.
             if (website && Sites.LooksLikeAddress(arguments) && cleanTarget.Length > 0 && !Sites.LooksLikeAddress(cleanTarget)) return "editsite:" + Regex.Replace(cleanTarget, @"\s+точк(?:ой|у|е)\s+", ".");
-            if (website && Sites.Address(cleanTarget) == "https://www.youtube.com/") return "site:youtube";
+            if (website && Sites.Address(cleanTarget) == DesktopApps.YouTube) return "site:youtube";
             if (website && cleanTarget.Length > 0) return "site:" + cleanTarget;
             string known;
             if (website && names.TryGetValue(target, out known) && known == "youtube") return "site:youtube";
